@@ -6,10 +6,8 @@ namespace Renterix
 	/// Holds the parsed "images", "clips", "dragging", "dropping" and "cued_video_clips" arrays
 	/// taken from the first element of the JSON root.
 	/// </summary>
-	public class RenterixImageData
+	public partial class RenterixImageData
 	{	
-		public static RenterixImageData s_imageData=null;
-		
 		protected string m_json=null;
 		
 		protected SimpleJSON.JSONNode m_jsonData = null;
@@ -43,7 +41,7 @@ namespace Renterix
 			m_cuedClipArray= m_jsonData[0]["cued_video_clips"];	
 		}
 		
-		public SimpleJSON.JSONNode GetImageData(string guid)
+		public SimpleJSON.JSONNode GetImageJson(string guid)
 		{
 			return GetDataFromArray(m_imageArray,guid);	
 		}

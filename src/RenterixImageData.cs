@@ -7,7 +7,7 @@ namespace Renterix
     /// Session-wide texture store keyed by image guid. Each guid holds a single entry, shared by
     /// every placement that shows it.
     /// </summary>
-    public class RenterixImageData : MonoBehaviour
+    public partial class RenterixImageData : MonoBehaviour
     {
         List<ImageData> m_images;
 

@@ -128,6 +128,13 @@ namespace Renterix
         }
 
         //
+        // Returns the parsed json
+        public static SimpleJSON.JSONNode GetJson(string json)
+        {
+            return SimpleJSON.JSONNode.Parse(json);
+        }
+
+        //
         // Returns the string following "key" in json from the { to the matching }, including the { }
         // Only handles json entries of type object and simple
 

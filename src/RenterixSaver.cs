@@ -253,7 +253,7 @@ namespace Renterix
 			}
 	
 			// When the summed byte size is within this limit, nothing is purged.
-			if(sum<=RenterixSender.s_sender.GetConfig().imageCacheMaxAge)
+			if(sum<=RenterixSender.s_sender.GetConfig().imageCacheSize)
 			{
 				return;
 			}

@@ -104,8 +104,10 @@ namespace Renterix
 			if(json!=null)
 			{
 				// Replaces the whole object, so fields missing from the cached JSON take their
-				// type defaults, not the constructor defaults.
-				m_serverConfig = JsonUtility.FromJson<ServerConfig>(json);
+				// type defaults, not the constructor defaults. The cached reply may hold it in a
+				// "config" wrapper, as ParseDownloadJson reads it.
+				string header = RenterixManager.JsonFindJson("config",json);
+				m_serverConfig = JsonUtility.FromJson<ServerConfig>(header!=null ? header : json);
 				
 				if(bReadDownloadTable)
 				{
@@ -159,16 +161,15 @@ namespace Renterix
 		{
 			if(m_commonImpressionInfo==null)
 			{
-				// Built once and then reused, so the view_info from the first call is kept for
-				// every later impression.
+				// Built once and then reused; view_info and dev_env are added on each call.
 				m_commonImpressionInfo = "{\"impression_echo\":"+m_serverConfig.impressionEcho+","
 										+ RenterixManager.GetJsonField("version",GetVersion()+"",false)
 										+ RenterixManager.GetJsonField("user_info",RenterixManager.s_manager.GetUserInfoJson(),false)
-										+ RenterixManager.GetJsonField("device_id",RenterixManager.GetAppUserId(),false)
+										+ RenterixManager.GetJsonField("device_id",RenterixManager.GetAppUserId(),false);
+			}	
+			return m_commonImpressionInfo
 										+ RenterixManager.GetJsonField("view_info",viewInfo,false)
 										+ RenterixManager.GetJsonField("dev_env",m_bIsDev?"1":"0",true)+"}";
-			}	
-			return m_commonImpressionInfo;
 		}
 		
 		IEnumerator GetServerConfig()
