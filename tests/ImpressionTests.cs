@@ -12,7 +12,7 @@ namespace Renterix.Tests
 
         public ImpressionTests()
         {
-            m_game.EditSettings("\"sendRate\":3", "\"sendRate\":1");
+            m_game.EditSettings("\"sendRate\":3", "\"sendRate\":1.5");
             m_game.EditSettings("\"sampleRate\":0.5", "\"sampleRate\":0.1");
         }
 
