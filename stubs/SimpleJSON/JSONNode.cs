@@ -1,6 +1,5 @@
 // Stand-in for SimpleJSON, the JSON library that Unity projects copy in (no registry serves it).
 // Only the JSONNode members that the SDK calls, over System.Text.Json.
-using System.Linq;
 using System.Text.Json;
 
 namespace SimpleJSON
@@ -53,16 +52,7 @@ namespace SimpleJSON
         {
             get
             {
-                if (!m_exists)
-                {
-                    return 0;
-                }
-                switch (m_element.ValueKind)
-                {
-                    case JsonValueKind.Array: return m_element.GetArrayLength();
-                    case JsonValueKind.Object: return m_element.EnumerateObject().Count();
-                    default: return 0;
-                }
+                return m_exists && m_element.ValueKind == JsonValueKind.Array ? m_element.GetArrayLength() : 0;
             }
         }
 

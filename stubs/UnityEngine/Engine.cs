@@ -12,8 +12,6 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name;
-
         public static implicit operator bool(Object obj)
         {
             return !ReferenceEquals(obj, null);
@@ -31,7 +29,6 @@ namespace UnityEngine
 
         public GameObject(string name)
         {
-            this.name = name;
             AddComponent<Transform>();
         }
 
@@ -120,14 +117,14 @@ namespace UnityEngine
     {
         internal readonly List<Transform> m_children = new List<Transform>();
 
-        public Transform parent { get; private set; }
+        Transform m_parent;
         public Vector3 position { get; set; }
         public Vector3 localScale { get; set; } = new Vector3(1, 1, 1);
 
         public void SetParent(Transform newParent)
         {
-            parent?.m_children.Remove(this);
-            parent = newParent;
+            m_parent?.m_children.Remove(this);
+            m_parent = newParent;
             newParent?.m_children.Add(this);
         }
 
