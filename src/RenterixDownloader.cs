@@ -174,7 +174,7 @@ namespace Renterix
                 for (int i = 0; i < table.nImages; i++)
                 {
                     ReplacementImage ri = table.images[i];
-                    if (ri.downloaded || ri.downloadFailed)
+                    if (ri == null || ri.downloaded || ri.downloadFailed)
                     {
                         continue;
                     }
@@ -292,7 +292,7 @@ namespace Renterix
                     int v = cycle % m_tables[i].nImages;
                     ReplacementImage ri = m_tables[i].images[v];
 
-                    return RenterixImageData.s_imageData.GetImageData(ri.guid);
+                    return ri == null ? null : RenterixImageData.s_imageData.GetImageData(ri.guid);
                 }
             }
 

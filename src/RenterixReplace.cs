@@ -51,7 +51,7 @@ namespace Renterix
 
         /// <summary>
         /// Static registry of every initialised placement, used by ApplyAllTextures and FindByKey.
-        /// Nothing in the shown code removes entries.
+        /// A placement leaves it when destroyed.
         /// </summary>
         static List<RenterixReplace> s_placements;
 
@@ -63,6 +63,11 @@ namespace Renterix
         private void Start()
         {
             Init();
+        }
+
+        private void OnDestroy()
+        {
+            s_placements?.Remove(this);
         }
 
         public Color GetBorderColor()
@@ -377,7 +382,7 @@ namespace Renterix
             for (int i = 0; i < s_placements.Count; i++)
             {
                 RenterixImageData.ImageData id = RenterixDownloader.s_downloader.GetCurrentPlacementImageData(s_placements[i].m_placementKey);
-                if (id != null)
+                if (id != null && id.texture != null)
                 {
                     s_placements[i].ApplyDownloadedTexture(id);
                 }

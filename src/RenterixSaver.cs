@@ -147,7 +147,7 @@ namespace Renterix
 				return;
 			}
 			
-			FileStream file = File.Create(GetFullPath(imageGuid));
+			using FileStream file = File.Create(GetFullPath(imageGuid));
 			if(file==null) return;
 			
 			byte[] bytes = t.EncodeToPNG();
@@ -316,6 +316,7 @@ namespace Renterix
 			{
 				RenterixManager.Warn("Image Cache Corrupted");
 				ClearTextureCache();	
+				return -1;
 			}
 			
 			for(int i=0;i<guids.Length;i++)

@@ -325,6 +325,11 @@ namespace Renterix
 	    {
 			UnityWebRequest www = SendCommonImpression(m_serverConfig.impressionURL,json);
 			yield return www.Send();
+			// A report that could not be sent is saved, as when offline.
+			if(!String.IsNullOrEmpty(www.error))
+			{
+				m_saver.SaveImpressions(json);
+			}
 			www.Dispose();
 		}
 	

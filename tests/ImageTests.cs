@@ -38,13 +38,34 @@ namespace Renterix.Tests
         }
 
         [Fact]
-        public void AnImageThatFailsIsSkipped()
+        public void AnImageThatFailsOrIsMissingIsSkippedAndACorruptCacheCleared()
         {
             m_game.EditSettings("{base}sprite_2.png", "{base}missing.png");
-            m_game.LaunchUntilReady();
+            m_game.EditSettings("\"key\":\"sprite_ad\",\"num_images\":2", "\"key\":\"sprite_ad\",\"num_images\":3");
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                m_game.Launch();
+                // Cache lists of different lengths.
+                PlayerPrefs.SetString("renterix_db.v1.image_cache_list", "g-a,g-b,g-sprite-1,");
+                PlayerPrefs.SetString("renterix_db.v1.image_dates_list", "2026-12-01T00:00:00.000,");
+                Assert.True(m_game.RunUntil(() => m_game.m_messages.Contains("Success")));
+                // The third cycle index is the sprite's missing third image.
+                RenterixManager.CycleTextures();
+                RenterixManager.CycleTextures();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
 
+            Assert.Contains("Image Cache Corrupted", output.ToString());
+            Assert.DoesNotContain("Exception", output.ToString());
             Assert.Null(RenterixImageData.s_imageData.GetImageData("g-sprite-2"));
             Assert.NotNull(RenterixImageData.s_imageData.GetImageData("g-ui-2"));
+            Assert.Equal(64, Program.AppliedTexture(RenterixReplace.FindByKey("quad_ad")).width);
         }
 
         [Fact]

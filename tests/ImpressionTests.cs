@@ -44,11 +44,13 @@ namespace Renterix.Tests
         public void ReportsMadeOfflineAreSavedAndSentOnceOnTheNextOnlineLaunch()
         {
             m_game.LaunchUntilReady();
-            m_game.Quit();
             m_game.StopServer();
+            // A report whose upload fails is saved too.
+            Assert.True(m_game.RunUntil(() => RenterixSender.s_sender.GetSaver().GetNumSaved() == 1));
+            m_game.Quit();
 
             m_game.LaunchUntilReady();
-            Assert.True(m_game.RunUntil(() => RenterixSender.s_sender.GetSaver().GetNumSaved() == 2));
+            Assert.True(m_game.RunUntil(() => RenterixSender.s_sender.GetSaver().GetNumSaved() == 3));
             m_game.Quit();
 
             m_game.StartServer();
@@ -56,7 +58,7 @@ namespace Renterix.Tests
             Assert.True(m_game.RunUntil(() => m_game.Reports("saved_impressions").Count == 1));
             Assert.Equal(0, RenterixSender.s_sender.GetSaver().GetNumSaved());
             JsonElement saved = m_game.Reports("saved_impressions")[0].GetProperty("view_info");
-            Assert.Equal("2", saved.GetProperty("num_saved").GetString());
+            Assert.Equal("3", saved.GetProperty("num_saved").GetString());
             Assert.Contains("g-sprite-1", saved.GetProperty("payload_1").GetRawText());
             m_game.Quit();
 

@@ -35,6 +35,9 @@ namespace Renterix.Tests
             RenterixReplace image = RenterixReplace.FindByKey("ui_ad");
             Assert.Same(images.GetTexture("g-ui-1"), image.GetComponent<Image>().sprite.texture);
             Assert.Equal(new Color(0, 1, 1), image.GetBorderColor());
+
+            m_game.Quit();
+            Assert.Null(RenterixReplace.FindByKey("sprite_ad"));
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's scene and player loop, not Unity itself: game objects, components,
-// the messages Awake, Start, Update and OnApplicationQuit, and coroutines. The host builds its scene
+// the messages Awake, Start, Update, OnApplicationQuit and OnDestroy, and coroutines. The host builds its scene
 // in code and calls Application.RunFrame and Application.Quit. It renders nothing.
 using System;
 using System.Collections;
@@ -160,7 +160,8 @@ namespace UnityEngine
             PlayerLoop.RunFrame();
         }
 
-        // Sends OnApplicationQuit, saves PlayerPrefs and clears the scene, so that the host may launch again.
+        // Sends OnApplicationQuit, then OnDestroy as the scene is destroyed, saves PlayerPrefs and clears the
+        // scene, so that the host may launch again.
         public static void Quit()
         {
             PlayerLoop.Quit();
@@ -227,6 +228,10 @@ namespace UnityEngine
             foreach (Component component in s_running.ToArray())
             {
                 Send(component, "OnApplicationQuit");
+            }
+            foreach (Component component in s_running.ToArray())
+            {
+                Send(component, "OnDestroy");
             }
             PlayerPrefs.Close();
             s_toAwake.Clear();
