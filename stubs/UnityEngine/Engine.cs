@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's scene and player loop, not Unity itself: game objects, components,
-// the messages Awake, Start, Update, OnApplicationQuit and OnDestroy, and coroutines. The host builds its scene
-// in code and calls Application.RunFrame and Application.Quit. It renders nothing.
+// the messages Awake, Start, Update, OnApplicationQuit and OnDestroy, and coroutines. The host builds
+// its scene in code and calls Application.RunFrame and Application.Quit. It renders nothing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
