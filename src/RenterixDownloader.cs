@@ -52,7 +52,7 @@ namespace Renterix
             public string aspectRatio;
 
             /// <summary>
-            /// lastShown and bReady are never read or written in the shown code.
+            /// lastShown and bReady are never read or written.
             /// </summary>
             public int lastShown;
 
@@ -300,8 +300,8 @@ namespace Renterix
         }
 
         /// <summary>
-        /// Looks only at each placement's first image and treats a failure as ready. The shown code
-        /// never calls it.
+        /// Looks only at each placement's first image and treats a failure as ready. Nothing calls
+        /// it.
         /// </summary>
         bool CheckAllPlacementsReady()
         {

@@ -28,7 +28,7 @@ namespace Renterix
         protected System.DateTime m_lastSampleTime = System.DateTime.UtcNow;
 
         [HideInInspector]
-        protected Vector3[] m_verts = new Vector3[4];   // Used in ComputePercentage to hold the computed world position
+        protected Vector3[] m_verts = new Vector3[4];   // Used in ComputeSample to hold the computed world position
 
         [HideInInspector]
         protected GameObject m_orignalImage;    // Image object holding this script
