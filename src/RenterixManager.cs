@@ -63,7 +63,7 @@ namespace Renterix
 
         public static RenterixManager s_manager = null;
 
-        static string m_appUniqueUserId = "";
+        static string s_appUniqueUserId = "";
 
         public static string GetAppUserId()
         {
@@ -76,23 +76,23 @@ namespace Renterix
         /// </summary>
         static string GetOrCreateAppUserId()
         {
-            if (m_appUniqueUserId != "")
+            if (s_appUniqueUserId != "")
             {
-                return m_appUniqueUserId;
+                return s_appUniqueUserId;
             }
 
             string key = "renterix_db.v1.app_user_id";
 
-            m_appUniqueUserId = PlayerPrefs.GetString(key, "");
+            s_appUniqueUserId = PlayerPrefs.GetString(key, "");
 
-            if (m_appUniqueUserId == "")
+            if (s_appUniqueUserId == "")
             {
-                m_appUniqueUserId = System.Guid.NewGuid().ToString();
-                PlayerPrefs.SetString(key, m_appUniqueUserId);
+                s_appUniqueUserId = System.Guid.NewGuid().ToString();
+                PlayerPrefs.SetString(key, s_appUniqueUserId);
                 PlayerPrefs.Save();
             }
 
-            return m_appUniqueUserId;
+            return s_appUniqueUserId;
         }
 
         private void Start()

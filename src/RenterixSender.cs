@@ -178,16 +178,16 @@ namespace Renterix
 			m_configWait = true;
 			m_configSuccess=false;
 			
-			WWWForm creatives = new WWWForm();
-            creatives.AddField("version",GetVersion());
-            creatives.AddField("user_info",RenterixManager.s_manager.GetUserInfoJson());
-            creatives.AddField("device_id",RenterixManager.GetAppUserId());
-            creatives.AddField("game_key",RenterixManager.s_manager.m_gameKey);
-            creatives.AddField("settings_echo",m_serverConfig.settingsEcho);
-			creatives.AddField("build",m_build);
+			WWWForm form = new WWWForm();
+            form.AddField("version",GetVersion());
+            form.AddField("user_info",RenterixManager.s_manager.GetUserInfoJson());
+            form.AddField("device_id",RenterixManager.GetAppUserId());
+            form.AddField("game_key",RenterixManager.s_manager.m_gameKey);
+            form.AddField("settings_echo",m_serverConfig.settingsEcho);
+			form.AddField("build",m_build);
 
 			string url = s_settingsURL+"get_game_settings";
-			UnityWebRequest www = UnityWebRequest.Post(url,creatives);
+			UnityWebRequest www = UnityWebRequest.Post(url,form);
 
 			// Sends with a fixed content length, since chunked uploads are not accepted by every
 			// endpoint.
@@ -313,10 +313,10 @@ namespace Renterix
 			Debug.Log(url);
 			Debug.Log(json);
 			
-		    WWWForm creatives = new WWWForm();
-			CreateEndpointSpecificForm(creatives,GetCommonImpressionInfo(json));
+		    WWWForm form = new WWWForm();
+			CreateEndpointSpecificForm(form,GetCommonImpressionInfo(json));
 			
-			UnityWebRequest www = UnityWebRequest.Post(url,creatives);
+			UnityWebRequest www = UnityWebRequest.Post(url,form);
             www.chunkedTransfer = false;
 			return www;
 		}
@@ -388,10 +388,10 @@ namespace Renterix
 			
 			m_serverConfig=JsonUtility.FromJson<ServerConfig>(header);
 			
-			string json2 = RenterixManager.JsonFindJson("downloads",json);
-			if(json2!=null)
+			string downloadsJson = RenterixManager.JsonFindJson("downloads",json);
+			if(downloadsJson!=null)
 			{
-				RenterixDownloader.s_downloader.ParseJson(json2);
+				RenterixDownloader.s_downloader.ParseJson(downloadsJson);
 			}
 		}
 		
