@@ -182,7 +182,6 @@ namespace Renterix
         // Returns the value of key as an int or 0; Only works for key = decimal value
         public static int JsonFindInt(string key, string json)
         {
-            int locationOfEnd;
             int locationOfStart = json.IndexOf(key);
             if (locationOfStart == -1)
             {
@@ -196,8 +195,7 @@ namespace Renterix
             {
                 if (json[i] == ',' || json[i] == '}')
                 {
-                    locationOfEnd = i;
-                    string v = json.Substring(locationOfStart, locationOfEnd - locationOfStart);
+                    string v = json.Substring(locationOfStart, i - locationOfStart);
                     return int.Parse(v);
                 }
             }
@@ -208,7 +206,6 @@ namespace Renterix
         // returns the float value of key
         public static float JsonFindFloat(string key, string json)
         {
-            int locationOfEnd;
             int locationOfStart = json.IndexOf(key);
             if (locationOfStart == -1)
             {
@@ -222,8 +219,7 @@ namespace Renterix
             {
                 if (json[i] == ',' || json[i] == '}')
                 {
-                    locationOfEnd = i;
-                    string v = json.Substring(locationOfStart, locationOfEnd - locationOfStart);
+                    string v = json.Substring(locationOfStart, i - locationOfStart);
                     // Invariant culture, so a '.' decimal point parses the same on every device
                     // locale.
                     return float.Parse(v, System.Globalization.CultureInfo.InvariantCulture);

@@ -434,7 +434,7 @@ namespace Renterix
                     // Scales pixels-per-unit by the ratio of texture widths so the world size
                     // stays the same. Example: 100 ppu with a 256 px original and a 512 px ad
                     // gives 200 ppu.
-                    ppu = ppu * (((float)tex.width) / ((float)m_originalTexture.width));
+                    ppu = ppu * ((float)tex.width / m_originalTexture.width);
                     RenterixImageData.PPUSprite ppus = RenterixImageData.s_imageData.GetOrCreatePPUSprite(ppu, id);
                     if (ppus.sprite == null)
                     {

@@ -161,7 +161,7 @@ namespace Renterix
 
             // Wraps at 256, back to 0. The oldest samples are then overwritten, and any count
             // above 256 is lost.
-            ps.curSampleIndex = (ps.curSampleIndex + 1) % 256;
+            ps.curSampleIndex = (ps.curSampleIndex + 1) % ps.samples.Length;
         }
 
         public void ResetSamples()
